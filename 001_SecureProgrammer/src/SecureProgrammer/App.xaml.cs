@@ -1,0 +1,6 @@
+namespace SecureProgrammer
+{
+	public partial class App : System.Windows.Application
+	{		
+	}
+}
