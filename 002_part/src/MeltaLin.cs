@@ -71,7 +71,7 @@ namespace MeltaLin
         public static extern Boolean WUSB_Neutral_SetTxState(IntPtr hUSB, byte bParity);
 
         [DllImport("WUSBLib.dll")]
-        public static extern Boolean WUSB_Neutral_Status(IntPtr hUSB, out byte pbStatus, out byte pcbTx, out byte pcbRx);
+        public static extern Boolean WUSB_Neutral_Status(IntPtr hUSB, ref byte pbStatus, ref byte pcbTx, ref byte pcbRx);
 
 
         [DllImport("WUSBLib.dll")]

@@ -71,7 +71,7 @@ namespace Com.DalneTor.SecureProgrammer
 					if (melsatiaTesterFound) break;
 					if (serialDeviceFound) break;
 
-					bool deviceFound = reader.FindAndInitialize(ref hUSB, ref serial);
+					bool deviceFound = reader.FindAndInitialize(out hUSB, out serial);
 					if (deviceFound)
 					{
 						melsatiaTesterFound			= true;
