@@ -26,7 +26,7 @@ static FILE					*image;
 static unsigned long		imageLength;
 static unsigned long		imageReceived;
 
-static void Quit(int signal)
+static void Quit(int number)
 {
 	unlink(linkPath);
 	_exit(0);
