@@ -89,7 +89,7 @@ namespace MeltaLin
         public MeltaLin()
         {
             logFileStreamWriter.AutoFlush = true;
-            if (Environment.Is64BitOperatingSystem)
+            if (Environment.Is64BitProcess)
             {
                 LogDriverStatus("Selecting 64 bit driver");
                 SetDllDirectory("64bit");
