@@ -26,7 +26,7 @@ namespace Com.DalneTor.SecureProgrammer.Tests
 
 		public bool Received(string command)
 		{
-			lock (commands) return commands.Contains(command);
+			return SpinWait.SpinUntil(() => { lock (commands) return commands.Contains(command); }, TimeSpan.FromSeconds(10));
 		}
 
 		public static string WriteFirmware(byte[] iv, byte[] image)
@@ -76,6 +76,17 @@ namespace Com.DalneTor.SecureProgrammer.Tests
 		public string Run(IProgrammer programmer)
 		{
 			programmer.Start();
+			return Result();
+		}
+
+		public string Stop(IProgrammer programmer)
+		{
+			programmer.Stop();
+			return Result();
+		}
+
+		private string Result()
+		{
 			Assert.True(SpinWait.SpinUntil(() => result != null, TimeSpan.FromSeconds(60)));
 			return result;
 		}

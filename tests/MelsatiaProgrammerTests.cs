@@ -31,6 +31,13 @@ namespace Com.DalneTor.SecureProgrammer.Tests
 			EncryptedFirmwareFile file = new EncryptedFirmwareFile(Device.WriteFirmware(iv, image));
 			using Device device = new Device(port);
 			Assert.True(new MeltaLin.MeltaLin().FindAndInitialize(out nint hUSB, out _));
+			Status cancelled = new Status();
+			using (MelsatiaProgrammer programmer = new MelsatiaProgrammer(hUSB, file, cancelled.Update, true))
+			{
+				programmer.Start();
+				cancelled.WaitFor("Device wipe initiated...");
+				Assert.Equal("Cancelled...", cancelled.Stop(programmer));
+			}
 			Status status = new Status();
 
 			Assert.Equal("Program launched!", status.Run(new MelsatiaProgrammer(hUSB, file, status.Update, true)));

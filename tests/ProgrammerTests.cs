@@ -25,14 +25,15 @@ namespace Com.DalneTor.SecureProgrammer.Tests
 		{
 			EncryptedFirmwareFile file = new EncryptedFirmwareFile(Device.WriteFirmware(iv, image));
 			using Device device = new Device("serial-device");
+			using SerialPort serialPort = new SerialPort(device.Port) { BaudRate = 57600 };
+			serialPort.Open();
 
 			foreach ((bool launch, string result) in new[] { (true, "Program launched!"), (false, "Device ready to reboot!") })
 			{
-				using SerialPort serialPort = new SerialPort(device.Port) { BaudRate = 57600 };
-				serialPort.Open();
 				Status status = new Status();
+				using Programmer programmer = new Programmer(serialPort, file, status.Update, launch);
 
-				Assert.Equal(result, status.Run(new Programmer(serialPort, file, status.Update, launch)));
+				Assert.Equal(result, status.Run(programmer));
 				Assert.True(status.Saw("Device type: [Bootloader: 1.0, Product: Stand-in device]"));
 				Assert.True(device.Received("I " + Convert.ToHexString(iv)));
 				Assert.Equal(image, File.ReadAllBytes(device.ImagePath));
@@ -50,8 +51,7 @@ namespace Com.DalneTor.SecureProgrammer.Tests
 
 			programmer.Start();
 			status.WaitFor("Device wipe initiated...");
-			programmer.Stop();
-			status.WaitFor("Cancelled...");
+			Assert.Equal("Cancelled...", status.Stop(programmer));
 
 			Assert.False(programmer.IsProgramming);
 		}

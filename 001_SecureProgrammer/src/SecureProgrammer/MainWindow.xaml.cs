@@ -105,6 +105,7 @@ namespace Com.DalneTor.SecureProgrammer
 			// Update status text
 			switch (programmingStatus)
 			{
+				case ProgrammingStatus.Cancelled:
 				case ProgrammingStatus.Programming:
 					if (statusText != "") Status.Text += string.Format("{0}\r\n", statusText); 
 					break;
@@ -179,7 +180,7 @@ namespace Com.DalneTor.SecureProgrammer
 			}
 
             bool isProgramming = programmer != null && programmer.IsProgramming;
-            bool interfaceFound = serialPort.PortName != "" || melsatiaTesterFound;
+            bool interfaceFound = serialPort.IsOpen || melsatiaTesterFound;
             // If program is still running, or interface or device is missing, hide [Import firmware]
             LoadFirmwareFile.Visibility = (!isProgramming && interfaceFound) ? Visibility.Visible : Visibility.Hidden;
 
@@ -239,6 +240,7 @@ namespace Com.DalneTor.SecureProgrammer
 
 					bool launchProgram = LaunchAfterProgram.IsChecked.HasValue && LaunchAfterProgram.IsChecked.Value;
 
+					programmer?.Dispose();
 					if (melsatiaTesterFound)
 					{
 						programmer = new MelsatiaProgrammer(hUSB, encryptedFirmwareFile, new ProgrammingStatusDelegate(ProgrammingStatusUpdate), launchProgram);

@@ -31,6 +31,7 @@ namespace Com.DalneTor.SecureProgrammer
 		private Thread							upgradeThread;
 		private Thread							rxThread;
 		private bool							requestStop = false;
+		private bool							disposed = false;
 
 
 		public MelsatiaProgrammer(nint hUSB, EncryptedFirmwareFile encryptedFirmwareFile, ProgrammingStatusDelegate programmingStatusDelegate, bool launchProgramWhenDone)
@@ -112,6 +113,11 @@ namespace Com.DalneTor.SecureProgrammer
 			}
 		}
 
+		public void Dispose()
+		{
+			disposed = true;
+		}
+
 		private ProgrammingState	currentState = ProgrammingState.Idle;
 
 		private void ProgrammerThread()
@@ -123,7 +129,7 @@ namespace Com.DalneTor.SecureProgrammer
 			int programDone					= 0;
 			int txCount						= 0;
 
-			while (true)
+			while (!disposed)
 			{
 				bool newState				= currentState != lastState;
 
@@ -135,6 +141,7 @@ namespace Com.DalneTor.SecureProgrammer
 					requestStop				= false;
 					newState				= false;
 					currentState			= ProgrammingState.Idle;
+					status					= ProgrammingStatus.Cancelled;
 					programmingStatusDelegate(status, 0, "Cancelled...");
 				}
 
@@ -460,7 +467,7 @@ namespace Com.DalneTor.SecureProgrammer
 
 		private void RXThread()
 		{
-			while (true)
+			while (!disposed)
 			{
 				//Check serial port
 				if (MeltaLin.MeltaLin.WUSB_Neutral_Status(hUSB, ref rxStatus, ref txBufferFree, ref rxBufferIncomming))

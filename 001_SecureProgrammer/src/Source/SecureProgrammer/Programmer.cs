@@ -17,7 +17,7 @@ namespace Com.DalneTor.SecureProgrammer
 
     public delegate void ProgrammingStatusDelegate(ProgrammingStatus programmingStatus, int percentageDone, string statusText);
 
-    public interface IProgrammer
+    public interface IProgrammer : IDisposable
     {
         bool IsProgramming { get; }
         void Start();
@@ -53,6 +53,8 @@ namespace Com.DalneTor.SecureProgrammer
         private Thread upgradeThread;
 
         private bool requestStop = false;
+
+        private bool disposed = false;
 
         private ProgrammingState currentState = ProgrammingState.Idle;
 
@@ -145,6 +147,12 @@ namespace Com.DalneTor.SecureProgrammer
             }
         }
 
+        public void Dispose()
+        {
+            serialPort.DataReceived -= SerialPortDataReceived;
+            this.disposed = true;
+        }
+
         private void ProgrammerThread()
         {
             ProgrammingState previousState = this.currentState;
@@ -153,7 +161,7 @@ namespace Com.DalneTor.SecureProgrammer
             int serialBytesWrittenTotal = 0;
             int serialBytesToWrite = 0;
 
-            while (true)
+            while (!this.disposed)
             {
                 bool newState = this.currentState != previousState;
                 DateTime currentTime = DateTime.Now;
@@ -164,6 +172,7 @@ namespace Com.DalneTor.SecureProgrammer
                     this.requestStop = false;
                     newState = false;
                     this.currentState = ProgrammingState.Idle;
+                    programmingStatus = ProgrammingStatus.Cancelled;
                     programmingStatusDelegate(programmingStatus, 0, "Cancelled...");
                 }
 
