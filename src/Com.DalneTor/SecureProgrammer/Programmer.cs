@@ -89,7 +89,7 @@ namespace Com.DalneTor.SecureProgrammer
         {
             byte[] rebootSequence = new byte[]
             {
-                (byte)0xF8, 
+                0xF8, 
                 0x08, 
                 0x99, 
                 0x99, 
@@ -247,11 +247,11 @@ namespace Com.DalneTor.SecureProgrammer
                                 int bootloaderStart = serialRxString.IndexOf("Bootloader: ");
                                 int bootloaderVersionStart = bootloaderStart + "Bootloader: ".Length;
                                 int bootloaderVersionEnd = serialRxString.IndexOf("\r\n", bootloaderStart);
-                                int productVersionStart = serialRxString.IndexOf("Product: ");
-                                int productVersionProductVersionStart = productVersionStart + "Product: ".Length;
-                                int productVersionProductVersionEnd = serialRxString.IndexOf("\r\n", productVersionStart);
+                                int productStart = serialRxString.IndexOf("Product: ");
+                                int productVersionStart = productStart + "Product: ".Length;
+                                int productVersionEnd = serialRxString.IndexOf("\r\n", productStart);
                                 string bootloaderVersion = serialRxString.Substring(bootloaderVersionStart, bootloaderVersionEnd - bootloaderVersionStart);
-                                string productVersion = serialRxString.Substring(productVersionProductVersionStart, productVersionProductVersionEnd - productVersionProductVersionStart);
+                                string productVersion = serialRxString.Substring(productVersionStart, productVersionEnd - productVersionStart);
                                 string deviceInfo = string.Format("Bootloader: {0}, Product: {1}", bootloaderVersion, productVersion);
 
                                 programmingStatus = ProgrammingStatus.Programming;
