@@ -260,7 +260,7 @@ namespace MeltaLin
 
                     Thread.Sleep(500);
                     byte[] data = new byte[] {0,1,2,3,4 };
-                    if (WUSB_Neutral_SetBaud(hUSB, 38400, 0) == true)
+                    if (WUSB_Neutral_SetBaud(hUSB, 38400, NEUTRAL_MODE_NO_PARITY) == true)
                     {
                         for (int c = 0; c < 1000; c++)
                         {

@@ -69,14 +69,14 @@ namespace Com.DalneTor.SecureProgrammer
             byte[] rebootSequence = { 0xF8, 0x08, 0x99, 0x99, 0x99, 0x99, 0x99, 0x99, 0x99, 0x69 };
             
             Thread.Sleep(250);
-            MeltaLin.MeltaLin.WUSB_Neutral_SetBaud(hUSB, 2400, 1);
+            MeltaLin.MeltaLin.WUSB_Neutral_SetBaud(hUSB, 2400, MeltaLin.MeltaLin.NEUTRAL_MODE_EVEN_PARITY);
             Thread.Sleep(250);
 
             // Send break
             MeltaLin.MeltaLin.WUSB_Neutral_Tx(hUSB, rebootSequence, (byte) rebootSequence.Length);
 
             Thread.Sleep(250);
-            MeltaLin.MeltaLin.WUSB_Neutral_SetBaud(hUSB, 38400, 0);
+            MeltaLin.MeltaLin.WUSB_Neutral_SetBaud(hUSB, 38400, MeltaLin.MeltaLin.NEUTRAL_MODE_NO_PARITY);
             Thread.Sleep(250);
         }
 
