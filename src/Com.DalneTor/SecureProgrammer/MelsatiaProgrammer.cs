@@ -124,7 +124,7 @@ namespace Com.DalneTor.SecureProgrammer
 		{
 			ProgrammingState lastState		= currentState;
 			ProgrammingStatus	status		= ProgrammingStatus.Cancelled;
-			DateTime	stateTimeout		= DateTime.Now;
+			DateTime	startTime			= DateTime.Now;
 
 			int programDone					= 0;
 			int txCount						= 0;
@@ -134,7 +134,7 @@ namespace Com.DalneTor.SecureProgrammer
 				bool newState				= currentState != lastState;
 
                 DateTime now = DateTime.Now;
-				double timeOut				= (now - stateTimeout).TotalMilliseconds;
+				double timeElapsed			= (now - startTime).TotalMilliseconds;
 
 				if (requestStop)
 				{
@@ -171,9 +171,9 @@ namespace Com.DalneTor.SecureProgrammer
 							programmingStatusDelegate(status, 0, "Waiting for device...");
 						}
 
-						if (newState || timeOut > 500)
+						if (newState || timeElapsed > 500)
 						{
-							stateTimeout			= now;
+							startTime				= now;
 							SerialPortSendData("U");
 						}
 
@@ -189,7 +189,7 @@ namespace Com.DalneTor.SecureProgrammer
 						if (newState)
 						{
 							serialRxString			= "";
-							stateTimeout			= now;
+							startTime				= now;
 							SerialPortSendData("V\r\n");
 
 							status					= ProgrammingStatus.Programming;
@@ -215,7 +215,7 @@ namespace Com.DalneTor.SecureProgrammer
 							next					= ProgrammingState.DeviceWipe;
 						}
 
-						if (timeOut > 10000)
+						if (timeElapsed > 10000)
 						{
 							// Stop and claim device is not found.
 							status					= ProgrammingStatus.DoneErrors;
@@ -228,7 +228,7 @@ namespace Com.DalneTor.SecureProgrammer
 						if (newState)
 						{
 							serialRxString			= "";
-							stateTimeout			= now;
+							startTime				= now;
 							SerialPortSendData("W\r\n");
 						}
 
@@ -245,7 +245,7 @@ namespace Com.DalneTor.SecureProgrammer
 							next					= ProgrammingState.DeviceEncryptionInitialize;
 						}
 
-						if (timeOut > 10000)
+						if (timeElapsed > 10000)
 						{
 							// Stop and claim device is not found.
 							status					= ProgrammingStatus.DoneErrors;
@@ -258,7 +258,7 @@ namespace Com.DalneTor.SecureProgrammer
 						if (newState)
 						{
 							serialRxString			= "";
-							stateTimeout			= now;
+							startTime				= now;
 							string s = string.Format("I {0}\r\n", encryptedFirmwareFile.IV.ConvertToHexString(""));
 							SerialPortSendData(s);
 
@@ -274,7 +274,7 @@ namespace Com.DalneTor.SecureProgrammer
 							next					= ProgrammingState.DeviceProgram;
 						}
 
-						if (timeOut > 10000)
+						if (timeElapsed > 10000)
 						{
 							// Stop and claim device is not found.
 							status					= ProgrammingStatus.DoneErrors;
@@ -288,7 +288,7 @@ namespace Com.DalneTor.SecureProgrammer
 						{
 							serialRxString			= "";
 							txCount					= 0;
-							stateTimeout			= now;
+							startTime				= now;
 							string s = string.Format("S {0:X} {1:X}\r\n", 0x08002100, encryptedFirmwareFile.Data.Length);
 							SerialPortSendData(s);
 
@@ -304,7 +304,7 @@ namespace Com.DalneTor.SecureProgrammer
 						else if (serialRxString.EndsWith("NEXT\r\n"))
 						{
 							serialRxString			= "";
-							stateTimeout			= now;
+							startTime				= now;
 
 							//Send up to 1024 bytes blocks of data (Note that the recipient has a small RX buffer)
 							int programSize			= encryptedFirmwareFile.Data.Length;
@@ -350,7 +350,7 @@ namespace Com.DalneTor.SecureProgrammer
 							next				= ProgrammingState.DeviceCheck;
 						}
 
-						if (timeOut > 10000)
+						if (timeElapsed > 10000)
 						{
 							// Stop and claim device is not found.
 							status					= ProgrammingStatus.DoneErrors;
@@ -363,7 +363,7 @@ namespace Com.DalneTor.SecureProgrammer
 						if (newState)
 						{
 							serialRxString			= "";
-							stateTimeout			= now;
+							startTime				= now;
 							SerialPortSendData("C\r\n");
 
 							status					= ProgrammingStatus.Programming;
@@ -391,7 +391,7 @@ namespace Com.DalneTor.SecureProgrammer
 							next					= ProgrammingState.Idle;
 						}
 
-						if (timeOut > 10000)
+						if (timeElapsed > 10000)
 						{
 							// Stop and claim device is not found.
 							status					= ProgrammingStatus.DoneErrors;
@@ -405,7 +405,7 @@ namespace Com.DalneTor.SecureProgrammer
 						if (newState)
 						{
 							serialRxString			= "";
-							stateTimeout			= now;
+							startTime				= now;
 							SerialPortSendData("L\r\n");
 						}
 
@@ -424,7 +424,7 @@ namespace Com.DalneTor.SecureProgrammer
 						}
 
 						// Assume OK
-						if (timeOut > 10000)
+						if (timeElapsed > 10000)
 						{
 							status					= ProgrammingStatus.Done;
 							programmingStatusDelegate(status, 100, "Launching program!");
@@ -436,7 +436,7 @@ namespace Com.DalneTor.SecureProgrammer
 						if (newState)
 						{
 							serialRxString			= "";
-							stateTimeout			= now;
+							startTime				= now;
 							SerialPortSendData("Q\r\n");
 						}
 
@@ -447,7 +447,7 @@ namespace Com.DalneTor.SecureProgrammer
 							next					= ProgrammingState.Idle;
 						}
 
-						if (timeOut > 10000)
+						if (timeElapsed > 10000)
 						{
 							status					= ProgrammingStatus.DoneErrors;
 							programmingStatusDelegate(status, 100, "Timeout error!");
